@@ -189,9 +189,9 @@ public partial class App : Application
                         {
                             var result = await ShutdownService.RevokeExemptionForTodayAsync("User cancelled exemption via system tray");
                             NotificationService.ShowToast(
-                                result.ok ? "Exemption Cancelled" : "Cancellation Error",
-                                result.ok ? "✓ Auto-shutdown protection resumed for this system." : result.error,
-                                result.ok ? "⚡" : "⚠\uFE0F");
+                                result.success ? "Exemption Cancelled" : "Cancellation Error",
+                                result.success ? "✓ Auto-shutdown protection resumed for this system." : result.message,
+                                result.success ? "⚡" : "⚠\uFE0F");
                         }
                     }
                     else

@@ -10,7 +10,7 @@ using SyraRex.DesktopAgent.Models;
 
 namespace SyraRex.DesktopAgent.Services
 {
-    public class ApiService
+    public partial class ApiService
     {
         private HttpClient _http;
         private string _baseUrl;
@@ -41,14 +41,6 @@ namespace SyraRex.DesktopAgent.Services
 
         private async Task EnsureWorkingConnectionAsync()
         {
-            if (!_baseUrl.Equals("https://erp.example", StringComparison.OrdinalIgnoreCase))
-            {
-                _baseUrl = "https://erp.example";
-                _http = CreateHttpClient(_baseUrl);
-                var config = LocalStorageService.LoadConfig();
-                config.ApiBaseUrl = _baseUrl;
-                LocalStorageService.SaveConfig(config);
-            }
             try
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));

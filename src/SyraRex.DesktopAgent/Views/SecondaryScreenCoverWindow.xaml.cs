@@ -39,10 +39,10 @@ public partial class SecondaryScreenCoverWindow : Window
         _bounds = bounds;
         var dipBounds = ScreenHelper.ToDipBounds(bounds, this);
 
-        Left = dipBounds.X;
-        Top = dipBounds.Y;
-        Width = dipBounds.Width;
-        Height = dipBounds.Height;
+        Left = dipBounds.left;
+        Top = dipBounds.top;
+        Width = dipBounds.width;
+        Height = dipBounds.height;
 
         var helper = new WindowInteropHelper(this);
         helper.EnsureHandle();

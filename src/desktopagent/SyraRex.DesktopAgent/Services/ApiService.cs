@@ -9,24 +9,8 @@ using SyraRex.DesktopAgent.Models;
 
 namespace SyraRex.DesktopAgent.Services
 {
-    public class ApiService
+    public partial class ApiService
     {
-        private readonly HttpClient _httpClient;
-        private string _baseUrl;
-
-        public ApiService(string baseUrl)
-        {
-            _baseUrl = baseUrl.TrimEnd('/');
-            _httpClient = new HttpClient();
-            _httpClient.DefaultRequestHeaders.Add("Accept", "application/json");
-            _httpClient.DefaultRequestHeaders.Add("User-Agent", "SyraRex-DesktopAgent/1.1.8");
-        }
-
-        public void UpdateBaseUrl(string newUrl)
-        {
-            _baseUrl = newUrl.TrimEnd('/');
-        }
-
         private string NormalizeUrl(string apiBaseUrl)
         {
             if (string.IsNullOrWhiteSpace(apiBaseUrl))
@@ -128,7 +112,7 @@ namespace SyraRex.DesktopAgent.Services
             try
             {
                 var url = $"{_baseUrl}/api/employees/lookup?identifier={Uri.EscapeDataString(identifier)}";
-                return await _httpClient.GetFromJsonAsync<EmployeeLookupResponse>(url);
+                return await _http.GetFromJsonAsync<EmployeeLookupResponse>(url);
             }
             catch
             {
@@ -144,76 +128,7 @@ namespace SyraRex.DesktopAgent.Services
                 if (!string.IsNullOrEmpty(date))
                     url += $"?target_date={date}";
 
-                return await _httpClient.GetFromJsonAsync<MyTasksResponse>(url);
-            }
-            catch
-            {
-                return null;
-            }
-        }
-
-        public async Task<(bool Success, string Message)> UpdateTaskStatusAsync(int taskId, string status, int? progress = null)
-        {
-            try
-            {
-                var payload = new { status, progress };
-                var res = await _httpClient.PutAsJsonAsync($"{_baseUrl}/api/tasks/{taskId}/status", payload);
-                if (res.IsSuccessStatusCode)
-                {
-                    return (true, "Success");
-                }
-                var errBody = await res.Content.ReadAsStringAsync();
-                return (false, $"Task status update failed: {res.StatusCode}\n{errBody}");
-            }
-            catch (Exception ex)
-            {
-                return (false, ex.Message);
-            }
-        }
-
-        public async Task<(bool Success, string Message)> SubmitTimesheetAsync(TimesheetSubmissionPayload payload)
-        {
-            try
-            {
-                var res = await _httpClient.PostAsJsonAsync($"{_baseUrl}/api/timesheets/submit", payload);
-                if (res.IsSuccessStatusCode)
-                {
-                    return (true, "Success");
-                }
-                var errBody = await res.Content.ReadAsStringAsync();
-                return (false, $"Timesheet save failed: {res.StatusCode}\n{errBody}");
-            }
-            catch (Exception ex)
-            {
-                return (false, ex.Message);
-            }
-        }
-
-        public async Task<UnfilledTasksResponse?> GetUnfilledTasksAsync(int employeeId, string? date = null)
-        {
-            try
-            {
-                var url = $"{_baseUrl}/api/employees/{employeeId}/unfilled-tasks";
-                if (!string.IsNullOrEmpty(date))
-                    url += $"?target_date={date}";
-
-                return await _httpClient.GetFromJsonAsync<UnfilledTasksResponse>(url);
-            }
-            catch
-            {
-                return null;
-            }
-        }
-
-        public async Task<TimesheetStatusResponse?> CheckTimesheetStatusAsync(int employeeId, string? date = null)
-        {
-            try
-            {
-                var url = $"{_baseUrl}/api/employees/{employeeId}/timesheet-status";
-                if (!string.IsNullOrEmpty(date))
-                    url += $"?target_date={date}";
-
-                return await _httpClient.GetFromJsonAsync<TimesheetStatusResponse>(url);
+                return await _http.GetFromJsonAsync<MyTasksResponse>(url);
             }
             catch
             {
@@ -226,7 +141,7 @@ namespace SyraRex.DesktopAgent.Services
             try
             {
                 var url = $"{_baseUrl}/api/employees/local/{employeeId}/last-report";
-                return await _httpClient.GetFromJsonAsync<EmployeeLastReportResponse>(url);
+                return await _http.GetFromJsonAsync<EmployeeLastReportResponse>(url);
             }
             catch
             {
@@ -239,7 +154,7 @@ namespace SyraRex.DesktopAgent.Services
             try
             {
                 var url = $"{_baseUrl}/api/employees/local/all";
-                return await _httpClient.GetFromJsonAsync<AllEmployeesResponse>(url);
+                return await _http.GetFromJsonAsync<AllEmployeesResponse>(url);
             }
             catch
             {
@@ -252,7 +167,7 @@ namespace SyraRex.DesktopAgent.Services
             try
             {
                 var url = $"{_baseUrl}/api/missing-days/check?employee_id={employeeId}&days={days}";
-                return await _httpClient.GetFromJsonAsync<MissingDaysResponse>(url);
+                return await _http.GetFromJsonAsync<MissingDaysResponse>(url);
             }
             catch
             {
@@ -264,7 +179,7 @@ namespace SyraRex.DesktopAgent.Services
         {
             try
             {
-                var res = await _httpClient.PostAsJsonAsync($"{_baseUrl}/api/attendance/submit", payload);
+                var res = await _http.PostAsJsonAsync($"{_baseUrl}/api/attendance/submit", payload);
                 if (res.IsSuccessStatusCode)
                 {
                     return (true, "Success");
@@ -283,7 +198,7 @@ namespace SyraRex.DesktopAgent.Services
             try
             {
                 var url = $"{_baseUrl}/api/global-policy/resolve";
-                return await _httpClient.GetFromJsonAsync<GlobalPolicyResponse>(url);
+                return await _http.GetFromJsonAsync<GlobalPolicyResponse>(url);
             }
             catch
             {
@@ -296,7 +211,7 @@ namespace SyraRex.DesktopAgent.Services
             try
             {
                 var url = $"{_baseUrl}/api/local-agent-analytics?employee_id={employeeId}";
-                return await _httpClient.GetFromJsonAsync<LocalAgentAnalyticsResponse>(url);
+                return await _http.GetFromJsonAsync<LocalAgentAnalyticsResponse>(url);
             }
             catch
             {
@@ -309,7 +224,7 @@ namespace SyraRex.DesktopAgent.Services
             try
             {
                 var url = $"{_baseUrl}/api/employees/{employeeId}/resign/local";
-                var res = await _httpClient.PostAsync(url, null);
+                var res = await _http.PostAsync(url, null);
                 if (res.IsSuccessStatusCode)
                 {
                     return (true, "Success");

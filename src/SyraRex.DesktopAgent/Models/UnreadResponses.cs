@@ -1,0 +1,23 @@
+namespace SyraRex.DesktopAgent.Models
+{
+    // Responses that ApiService deserializes and no window reads a member of: GetTodayTasksAsync's,
+    // and those of the older server API in the second ApiService file.
+
+    public class TodayTasksResponse { }
+
+    public class EmployeeLookupResponse { }
+
+    public class MyTasksResponse { }
+
+    public class EmployeeLastReportResponse { }
+
+    public class AllEmployeesResponse { }
+
+    public class MissingDaysResponse { }
+
+    public class AttendanceSubmissionPayload { }
+
+    public class GlobalPolicyResponse { }
+
+    public class LocalAgentAnalyticsResponse { }
+}
