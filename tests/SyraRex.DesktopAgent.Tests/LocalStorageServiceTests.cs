@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using SyraRex.DesktopAgent;
 using SyraRex.DesktopAgent.Models;
@@ -7,27 +6,12 @@ using Xunit;
 
 namespace SyraRex.DesktopAgent.Tests
 {
-    public class LocalStorageServiceTests : IDisposable
+    public class LocalStorageServiceTests
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "syrarex-tests-" + Guid.NewGuid().ToString("N"));
-        private readonly string? _previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
-        public LocalStorageServiceTests()
-        {
-            // LocalApplicationData is $XDG_DATA_HOME on Linux, where it exists: never the real one.
-            Directory.CreateDirectory(_folder);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _folder);
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previous);
-            if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
-        }
-
         [Fact]
         public void SavedConfigComesBackOnLoad()
         {
+            using var appData = new TempAppData();
             LocalStorageService.SaveConfig(new LocalAgentConfig
             {
                 ApiBaseUrl = "http://127.0.0.1:5080",
@@ -38,7 +22,7 @@ namespace SyraRex.DesktopAgent.Tests
 
             var loaded = LocalStorageService.LoadConfig();
 
-            Assert.True(File.Exists(Path.Combine(_folder, "SyraRex", "Agent", "config.json")));
+            Assert.True(File.Exists(Path.Combine(appData.Folder, "SyraRex", "Agent", "config.json")));
             Assert.Equal("http://127.0.0.1:5080", loaded.ApiBaseUrl);
             Assert.Equal(7, loaded.EmployeeId);
             Assert.Equal("EMP007", loaded.EmployeeCode);
@@ -48,9 +32,10 @@ namespace SyraRex.DesktopAgent.Tests
         [Fact]
         public void MissingOrBrokenFileGivesTheDefaultConfig()
         {
+            using var appData = new TempAppData();
             Assert.Equal(AppConfig.DefaultBaseUrl, LocalStorageService.LoadConfig().ApiBaseUrl);
 
-            var path = Path.Combine(_folder, "SyraRex", "Agent", "config.json");
+            var path = Path.Combine(appData.Folder, "SyraRex", "Agent", "config.json");
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path, "{ not json");
 
