@@ -49,6 +49,8 @@ public partial class App : Application
 
     private void Application_Startup(object sender, StartupEventArgs e)
     {
+        // Keep "7." in the bound hours boxes while typing 7.5; otherwise WPF writes back the re-read "7".
+        FrameworkCompatibilityPreferences.KeepTextBoxDisplaySynchronizedWithTextProperty = false;
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
         string logPath0 = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyraRex", "Agent");

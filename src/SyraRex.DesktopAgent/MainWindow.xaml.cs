@@ -327,6 +327,7 @@ namespace SyraRex.DesktopAgent
             _config.EmployeeName = _currentEmployee.Name;
             _config.WindowsUsername = Environment.UserName;
             LocalStorageService.SaveConfig(_config);
+            App.NotifyEmployeeSwitched(_currentEmployee);
 
             UpdateEmployeeHeader();
 
@@ -877,13 +878,13 @@ namespace SyraRex.DesktopAgent
                         task.IsLocked = isLocked || task.IsLocked;
 
                         // Pre-populate input hours with actual hours already logged in SyraRex
-                        if (task.AllocatedHours > 0)
-                        {
-                            task.InputHours = task.AllocatedHours;
-                        }
-                        else if (task.LoggedHours > 0)
+                        if (task.LoggedHours > 0)
                         {
                             task.InputHours = task.LoggedHours;
+                        }
+                        else if (task.AllocatedHours > 0)
+                        {
+                            task.InputHours = task.AllocatedHours;
                         }
 
                         task.SelectedReason = !string.IsNullOrWhiteSpace(task.Reason) && task.RequiresReason ? task.Reason : null;

@@ -27,8 +27,6 @@ public class StubServer
     private readonly Dictionary<(string Machine, DateOnly Date), (int Id, string Reason)> _exemptions = new();
     private int _nextExemptionId = 1;
 
-    public List<ShutdownEventBody> ShutdownEvents { get; } = new();
-
     public StubServer(Seed seed) => _seed = seed;
 
     /// <summary>Builds the server over the seed; tests start it in-process with "--urls http://127.0.0.1:0".</summary>
@@ -183,11 +181,15 @@ public class StubServer
         {
             var entry = dayEntries.FirstOrDefault(e => e.TaskId == t.Id);
             return Row(t, t.AllocatedHours, entry?.Hours ?? 0, entry?.Reason ?? "", true);
-        }).Concat(dayEntries.Where(e => allocated.All(t => t.Id != e.TaskId)).Select(e => new TaskRow(
-            e.TaskId, e.ProjectId, e.ProjectCode ?? "",
-            _seed.Projects.FirstOrDefault(p => p.Id == e.ProjectId)?.Name ?? e.ProjectCode ?? "",
-            e.TaskTitle ?? "", e.Stage ?? "", e.Stage ?? "", e.BlockName ?? "", e.Deliverable ?? "", e.IsOtherProject,
-            0, e.Hours, e.Status ?? "", e.Progress, e.Reason ?? "", false))).ToList();
+        }).Concat(dayEntries.Where(e => allocated.All(t => t.Id != e.TaskId)).Select(e =>
+        {
+            // A seeded task's status and progress are the task's own, not what the entry was saved with.
+            var seeded = _seed.Tasks.FirstOrDefault(t => t.Id == e.TaskId);
+            return new TaskRow(e.TaskId, e.ProjectId, e.ProjectCode ?? "",
+                _seed.Projects.FirstOrDefault(p => p.Id == e.ProjectId)?.Name ?? e.ProjectCode ?? "",
+                e.TaskTitle ?? "", e.Stage ?? "", e.Stage ?? "", e.BlockName ?? "", e.Deliverable ?? "", e.IsOtherProject,
+                0, e.Hours, seeded != null ? seeded.Status : e.Status ?? "", seeded != null ? seeded.Progress : e.Progress, e.Reason ?? "", false);
+        })).ToList();
 
         var projectIds = allocated.Select(t => t.ProjectId).ToHashSet();
         var available = _seed.Tasks.Where(t => projectIds.Contains(t.ProjectId) && t.Status != "Completed")
@@ -298,7 +300,6 @@ public class StubServer
 
     public IResult LogShutdownEvent(ShutdownEventBody body)
     {
-        ShutdownEvents.Add(body);
         Console.WriteLine($"[shutdown-event] {DateTime.Now:yyyy-MM-dd HH:mm:ss} {body.MachineName} ({body.Username}, employee {body.EmployeeId}): "
             + $"{body.EventType} after {body.IdleDurationMinutes} min idle. {body.Details} {body.ActiveProcesses}".TrimEnd());
         return Results.Ok(new { Success = true, Message = "Event logged." });
