@@ -52,7 +52,7 @@ namespace SyraRex.DesktopAgent.Services
 
         public async Task<(string Url, bool Success)> DetectPortAsync(string apiBaseUrl)
         {
-            string host = apiBaseUrl.TrimEnd('/');
+            string host = NormalizeUrl(apiBaseUrl);
             if (string.IsNullOrWhiteSpace(host)) host = "http://localhost";
             
             // Strip any trailing :port or :port/api/erp, :port/api/method from host string
