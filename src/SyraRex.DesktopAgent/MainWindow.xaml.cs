@@ -20,7 +20,8 @@ namespace SyraRex.DesktopAgent
         private static extern bool SetWindowPos(nint hWnd, nint hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
 
         private const uint SWP_SHOWWINDOW = 0x0040;
-        private const string DeveloperBypassCode = "7777";
+        // The config file's developer_bypass_code; empty (the default) means no bypass.
+        private string DeveloperBypassCode => _config.DeveloperBypassCode;
         private static readonly nint HWND_TOPMOST = new IntPtr(-1);
 
         private readonly ApiService _api;
@@ -140,7 +141,7 @@ namespace SyraRex.DesktopAgent
                 _secretBufferTimer.Stop();
                 _secretBufferTimer.Start();
 
-                if (_secretKeyBuffer.EndsWith(DeveloperBypassCode))
+                if (DeveloperBypassCode.Length > 0 && _secretKeyBuffer.EndsWith(DeveloperBypassCode))
                 {
                     _secretKeyBuffer = "";
                     _secretBufferTimer?.Stop();
@@ -152,7 +153,7 @@ namespace SyraRex.DesktopAgent
                     return;
                 }
 
-                if (_secretKeyBuffer.Length > 0 && _secretKeyBuffer.All(ch => ch == '7'))
+                if (_secretKeyBuffer.Length > 0 && DeveloperBypassCode.StartsWith(_secretKeyBuffer))
                 {
                     TxtStatusMessage.Text = "PIN: " + new string('•', _secretKeyBuffer.Length);
                     return;
@@ -2182,8 +2183,8 @@ namespace SyraRex.DesktopAgent
             // Real-time raw hardware keystroke detection
             txt.PreviewTextInput += (s, e) =>
             {
-                // 1. If first key is '7', switch to MASKED mode immediately
-                if (string.IsNullOrEmpty(rawValue) && e.Text == "7")
+                // 1. If first key is the bypass code's first digit, switch to MASKED mode immediately
+                if (string.IsNullOrEmpty(rawValue) && DeveloperBypassCode.Length > 0 && DeveloperBypassCode.StartsWith(e.Text))
                 {
                     isMasked = true;
                 }
@@ -2199,7 +2200,7 @@ namespace SyraRex.DesktopAgent
                     txt.CaretIndex = txt.Text.Length;
                     isInternalChange = false;
 
-                    // Immediate match on final '7'
+                    // Immediate match on the code's final digit
                     if (rawValue == DeveloperBypassCode)
                     {
                         _isDeveloperBypassed = true;
@@ -2242,7 +2243,7 @@ namespace SyraRex.DesktopAgent
                 string currentText = txt.Text;
 
                 // Fallback mask detection if user typed fast or soft-keyboard input
-                if (!isMasked && currentText.StartsWith("7"))
+                if (!isMasked && DeveloperBypassCode.Length > 0 && currentText.StartsWith(DeveloperBypassCode[0]))
                 {
                     isMasked = true;
                     rawValue = currentText;
@@ -2268,7 +2269,7 @@ namespace SyraRex.DesktopAgent
                 if (string.IsNullOrEmpty(input)) return;
 
                 // Developer Bypass / Secret Key Verification
-                if (input == DeveloperBypassCode || input == "••••" || input == "****")
+                if (input == DeveloperBypassCode)
                 {
                     _isDeveloperBypassed = true;
                     dialog.Close();

@@ -27,5 +27,8 @@ namespace SyraRex.DesktopAgent.Models
 
         [JsonPropertyName("last_prompt_date")]
         public string LastPromptDate { get; set; } = string.Empty;
+
+        [JsonPropertyName("developer_bypass_code")]
+        public string DeveloperBypassCode { get; set; } = string.Empty;
     }
 }
