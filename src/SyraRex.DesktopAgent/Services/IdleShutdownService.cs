@@ -21,6 +21,7 @@ namespace SyraRex.DesktopAgent.Services
         private DateTime _lastPolicyFetch = DateTime.MinValue;
         private bool _isWarningActive = false;
         private bool _isLocalExemptForToday = false;
+        private DateTime _exemptionDay = DateTime.MinValue;
         private string _machineName = Environment.MachineName;
         private string _username = Environment.UserName;
 
@@ -70,7 +71,11 @@ namespace SyraRex.DesktopAgent.Services
                 {
                     _policy = policy;
                     _lastPolicyFetch = DateTime.Now;
-                    if (policy.IsExempt) _isLocalExemptForToday = true;
+                    if (policy.IsExempt)
+                    {
+                        _isLocalExemptForToday = true;
+                        _exemptionDay = DateTime.Today;
+                    }
                 }
             }
             catch (Exception) { }
@@ -93,6 +98,7 @@ namespace SyraRex.DesktopAgent.Services
                 if (success)
                 {
                     _isLocalExemptForToday = true;
+                    _exemptionDay = DateTime.Today;
                     if (_policy != null)
                     {
                         _policy.IsExempt = true;
@@ -145,6 +151,8 @@ namespace SyraRex.DesktopAgent.Services
         public event Action<bool> OnExemptionStatusChanged = delegate { };
         public bool IsExemptToday()
         {
+            // A daily exemption ends at midnight.
+            if (_exemptionDay != DateTime.Today) return false;
             if (_isLocalExemptForToday) return true;
             return _policy?.IsExempt ?? false;
         }
