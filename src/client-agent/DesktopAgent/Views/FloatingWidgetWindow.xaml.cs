@@ -83,7 +83,7 @@ namespace SyraRex.DesktopAgent.Views
             UpdateEmployeeName();
             
             // Subscribe to employee switch events
-            App.EmployeeSwitched += async (emp) =>
+            Action<EmployeeProfile> onEmployeeSwitched = async (emp) =>
             {
                 _config.EmployeeId = emp.Id;
                 _config.EmployeeCode = emp.EmployeeCode;
@@ -91,6 +91,8 @@ namespace SyraRex.DesktopAgent.Views
                 UpdateEmployeeName();
                 await RefreshTodayTasksAsync();
             };
+            App.EmployeeSwitched += onEmployeeSwitched;
+            Closed += (s, ev) => App.EmployeeSwitched -= onEmployeeSwitched;
 
             if (App.ShutdownService != null)
             {

@@ -37,13 +37,15 @@ namespace SyraRex.DesktopAgent.Views
         private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
             TxtTodayDate.Text = DateTime.Now.ToString("ddd, dd MMM yyyy");
-            App.EmployeeSwitched += async (EmployeeProfile emp) =>
+            Action<EmployeeProfile> onEmployeeSwitched = async (EmployeeProfile emp) =>
             {
                 _config.EmployeeId = emp.Id;
                 _config.EmployeeCode = emp.EmployeeCode;
                 _config.EmployeeName = emp.Name;
                 await LoadTodayTasksAsync();
             };
+            App.EmployeeSwitched += onEmployeeSwitched;
+            Closed += (s, ev) => App.EmployeeSwitched -= onEmployeeSwitched;
             await LoadTodayTasksAsync();
         }
 
