@@ -125,14 +125,19 @@ namespace SyraRex.DesktopAgent.Views
             }
         }
 
-        public async Task RefreshTodayTasksAsync()
+        public async Task<bool> RefreshTodayTasksAsync()
         {
-            if (_config.EmployeeId <= 0) return;
+            if (_config.EmployeeId <= 0) return true;
 
             try
             {
                 _todayStr = DateTime.Today.ToString("yyyy-MM-dd");
                 var unfilledResponse = await _api.GetUnfilledTasksAsync(_config.EmployeeId, _todayStr);
+                if (unfilledResponse == null)
+                {
+                    TxtDrawerStatus.Text = "Sync error: SyraRex server did not answer.";
+                    return false;
+                }
                 
                 _tasks.Clear();
                 _availableTasks.Clear();
@@ -207,10 +212,12 @@ namespace SyraRex.DesktopAgent.Views
 
                 PopulateProjectsDropdown();
                 UpdateUIState();
+                return true;
             }
             catch (Exception ex)
             {
                 TxtDrawerStatus.Text = "Sync error: " + ex.Message;
+                return false;
             }
         }
 
@@ -290,7 +297,7 @@ namespace SyraRex.DesktopAgent.Views
             try
             {
                 TxtDrawerStatus.Text = "Refreshing...";
-                await RefreshTodayTasksAsync();
+                if (!await RefreshTodayTasksAsync()) return;
                 
                 // Show brief "✓ Updated" indicator
                 TxtDrawerStatus.Text = "✓ Updated";
@@ -1126,8 +1133,17 @@ namespace SyraRex.DesktopAgent.Views
             {
                 TxtDrawerStatus.Text = "✓ Saved!";
                 NotificationService.ShowSavedToast($"Successfully logged {items.Sum(i => i.InputHours):F1} hours for today!");
+                // Rows not saved here keep their typed hours and reason, and added tasks stay, across the reload.
+                var unsaved = _tasks.Where(t => !items.Contains(t)).ToList();
                 await Task.Delay(500);
                 await RefreshTodayTasksAsync();
+                foreach (var kept in unsaved)
+                {
+                    var reloaded = _tasks.FirstOrDefault(t => t.TaskId == kept.TaskId && t.ProjectId == kept.ProjectId && t.TaskTitle == kept.TaskTitle);
+                    if (reloaded == null) _tasks.Add(kept);
+                    else { reloaded.InputHours = kept.InputHours; reloaded.SelectedReason = kept.SelectedReason; }
+                }
+                UpdateUIState();
             }
             else
             {

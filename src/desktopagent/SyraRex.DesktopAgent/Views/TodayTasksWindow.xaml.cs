@@ -843,8 +843,18 @@ namespace SyraRex.DesktopAgent.Views
             if (success)
             {
                 TxtStatusMessage.Text = "✓ Hours logged successfully!";
+                // Rows not saved here keep their typed hours and reason, and added tasks stay, across the reload.
+                var unsaved = _tasks.Where(t => !items.Contains(t)).ToList();
                 await Task.Delay(500);
                 await LoadTodayTasksAsync();
+                foreach (var kept in unsaved)
+                {
+                    var reloaded = _tasks.FirstOrDefault(t => t.TaskId == kept.TaskId && t.ProjectId == kept.ProjectId && t.TaskTitle == kept.TaskTitle);
+                    if (reloaded == null) _tasks.Add(kept);
+                    else { reloaded.InputHours = kept.InputHours; reloaded.SelectedReason = kept.SelectedReason; }
+                }
+                UpdateEmptyState();
+                RecalculateTotalHours();
             }
             else
             {
