@@ -213,6 +213,7 @@ namespace SyraRex.DesktopAgent.Services
 
         public (bool hasRendering, string processNames, string details) EvaluateActiveRenderingWorkload()
         {
+            Process[] allProcs = Array.Empty<Process>();
             try
             {
                 var profiles = _policy?.RenderingProfiles;
@@ -225,7 +226,7 @@ namespace SyraRex.DesktopAgent.Services
                     };
                 }
 
-                var allProcs = Process.GetProcesses();
+                allProcs = Process.GetProcesses();
                 foreach (var profile in profiles)
                 {
                     foreach (var pRaw in profile.ProcessNames)
@@ -250,6 +251,10 @@ namespace SyraRex.DesktopAgent.Services
                 }
             }
             catch (Exception) { }
+            finally
+            {
+                foreach (var p in allProcs) p.Dispose();
+            }
             return (false, string.Empty, string.Empty);
         }
 

@@ -957,7 +957,15 @@ namespace SyraRex.DesktopAgent.Views
                 }
                 
                 double hrs = 0;
-                double.TryParse(TxtFloaterUnlistedHours.Text, out hrs);
+                if (!double.TryParse(TxtFloaterUnlistedHours.Text, out hrs) && !string.IsNullOrWhiteSpace(TxtFloaterUnlistedHours.Text))
+                {
+                    System.Windows.MessageBox.Show(
+                        "Please enter the hours as a number.",
+                        "Invalid Hours",
+                        System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                    TxtFloaterUnlistedHours.Focus();
+                    return;
+                }
 
                 var prefix = _selectedDivision == "SOLAR" ? "[Solar] " : "";
                 var displayTitle = $"{prefix}{pBlock} • {pDeliverable}";

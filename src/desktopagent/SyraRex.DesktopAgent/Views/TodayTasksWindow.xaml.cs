@@ -53,6 +53,7 @@ namespace SyraRex.DesktopAgent.Views
         {
             if (_config.EmployeeId <= 0) return;
 
+            _todayStr = DateTime.Today.ToString("yyyy-MM-dd");
             TxtStatusMessage.Text = "Loading today's tasks & attendance...";
             
             var statusTask = _api.CheckTimesheetStatusAsync(_config.EmployeeId, _todayStr);
@@ -80,6 +81,8 @@ namespace SyraRex.DesktopAgent.Views
 
             _tasks.Clear();
             _availableTasks.Clear();
+
+            _isDateLocked = res?.IsLocked == true || res?.IsWeekLocked == true || statusRes?.IsDateLocked == true || (statusRes?.IsWeekLocked ?? false);
 
             if (res != null)
             {
@@ -113,8 +116,6 @@ namespace SyraRex.DesktopAgent.Views
                 {
                     _availableTasks = res.AvailableTasks;
                 }
-
-                _isDateLocked = res?.IsLocked == true || res?.IsWeekLocked == true || statusRes?.IsDateLocked == true || (statusRes?.IsWeekLocked ?? false);
 
                 if (res?.Tasks != null && res.Tasks.Any())
                 {
@@ -675,7 +676,12 @@ namespace SyraRex.DesktopAgent.Views
                 }
 
                 double parsedHours = 0;
-                double.TryParse(TxtUnlistedHours.Text, out parsedHours);
+                if (!double.TryParse(TxtUnlistedHours.Text, out parsedHours) && !string.IsNullOrWhiteSpace(TxtUnlistedHours.Text))
+                {
+                    MessageBox.Show("Please enter the hours as a number.", "Invalid Hours", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    TxtUnlistedHours.Focus();
+                    return;
+                }
 
                 bool isSolar = _selectedDivision == "SOLAR";
                 string displayTitle = isSolar ? "[Solar] " + block + " • " + deliverable : block + " • " + deliverable;
