@@ -1583,6 +1583,16 @@ namespace SyraRex.DesktopAgent
 
                 double h = 0;
                 if (double.TryParse(TxtOtherHours.Text, out double inputH)) h = inputH;
+                else if (!string.IsNullOrWhiteSpace(TxtOtherHours.Text))
+                {
+                    await ShowModernDialogAsync(
+                        title: "Invalid Hours",
+                        message: "Please enter the hours as a number.",
+                        type: ModernDialogType.Warning,
+                        confirmText: "Got It");
+                    TxtOtherHours.Focus();
+                    return;
+                }
 
                 bool isSolar = _selectedDivision == "SOLAR";
                 string displayTitle = isSolar ? $"[Solar] {blockName} • {deliverable}" : $"{blockName} • {deliverable}";
