@@ -1,7 +1,7 @@
 namespace SyraRex.DesktopAgent.Models
 {
     // Responses that ApiService deserializes and no window reads a member of: GetTodayTasksAsync's,
-    // and those of the older server API in the second ApiService file.
+    // and those of the older server API in ApiService.Legacy.cs.
 
     public class TodayTasksResponse { }
 
