@@ -90,7 +90,7 @@ namespace SyraRex.DesktopAgent.Services
                     url += $"&date={Uri.EscapeDataString(date)}";
                 }
 
-                var effectiveStartDate = !string.IsNullOrWhiteSpace(startDate) ? startDate : "2026-10-01";
+                var effectiveStartDate = !string.IsNullOrWhiteSpace(startDate) ? startDate : AppConfig.DefaultTimesheetStartDate;
                 if (!string.IsNullOrWhiteSpace(effectiveStartDate))
                 {
                     url += $"&start_date={Uri.EscapeDataString(effectiveStartDate)}";
