@@ -53,9 +53,9 @@ public partial class App : Application
         FrameworkCompatibilityPreferences.KeepTextBoxDisplaySynchronizedWithTextProperty = false;
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
-        string logPath0 = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyraRex", "Agent");
-        try { Directory.CreateDirectory(logPath0); } catch {}
-        string logPath = System.IO.Path.Combine(logPath0, "agent.log");
+        string logDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyraRex", "Agent");
+        try { Directory.CreateDirectory(logDir); } catch {}
+        string logPath = System.IO.Path.Combine(logDir, "agent.log");
 
         void Log(string msg)
         {
