@@ -226,11 +226,11 @@ namespace SyraRex.DesktopAgent
             try
             {
                 var primary = System.Windows.Forms.Screen.PrimaryScreen ?? System.Windows.Forms.Screen.AllScreens[0];
-                var scale = Helpers.ScreenHelper.ToDipBounds(primary.Bounds, this);
-                Left = scale.Item1;
-                Top = scale.Item2;
-                Width = scale.Item3;
-                Height = scale.Item4;
+                var dipBounds = Helpers.ScreenHelper.ToDipBounds(primary.Bounds, this);
+                Left = dipBounds.left;
+                Top = dipBounds.top;
+                Width = dipBounds.width;
+                Height = dipBounds.height;
 
                 var helper = new System.Windows.Interop.WindowInteropHelper(this);
                 helper.EnsureHandle();
