@@ -618,13 +618,13 @@ namespace SyraRex.DesktopAgent
                     Orientation = Orientation.Horizontal,
                     HorizontalAlignment = HorizontalAlignment.Center
                 };
-                var day1 = new TextBlock
+                var dateHeader = new TextBlock
                 {
                     Text = $"{dayNameShort} • {monthShort}",
                     FontSize = 10,
                     FontWeight = System.Windows.FontWeights.Bold
                 };
-                dateHeaderStack.Children.Add(day1);
+                dateHeaderStack.Children.Add(dateHeader);
                 Grid.SetRow(dateHeaderStack, 0);
 
                 var dayNum = new TextBlock
@@ -662,7 +662,7 @@ namespace SyraRex.DesktopAgent
                     card.Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#F59E0B");
                     card.BorderBrush = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#FBBF24");
                     card.BorderThickness = new Thickness(2);
-                    day1.Foreground = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#0F172A");
+                    dateHeader.Foreground = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#0F172A");
                     dayNum.Foreground = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#0F172A");
                     badge.Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#0F172A");
                     hoursTxt.Foreground = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#F59E0B");
@@ -672,7 +672,7 @@ namespace SyraRex.DesktopAgent
                     card.Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#1E293B");
                     card.BorderBrush = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#334155");
                     card.BorderThickness = new Thickness(1);
-                    day1.Foreground = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#94A3B8");
+                    dateHeader.Foreground = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#94A3B8");
                     dayNum.Foreground = System.Windows.Media.Brushes.White;
                     badge.Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(badgeHex);
                     hoursTxt.Foreground = System.Windows.Media.Brushes.White;
