@@ -678,22 +678,21 @@ namespace SyraRex.DesktopAgent
                     hoursTxt.Foreground = System.Windows.Media.Brushes.White;
                 }
 
-                string targetDateCopy = dateStr;
                 card.MouseLeftButtonUp += async (s, e) =>
                 {
-                    await SelectDayAsync(targetDateCopy);
+                    await SelectDayAsync(dateStr);
                 };
 
                 card.MouseEnter += (s, e) =>
                 {
-                    if (targetDateCopy != _targetDate)
+                    if (dateStr != _targetDate)
                     {
                         card.Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#334155");
                     }
                 };
                 card.MouseLeave += (s, e) =>
                 {
-                    if (targetDateCopy != _targetDate)
+                    if (dateStr != _targetDate)
                     {
                         card.Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#1E293B");
                     }
@@ -1635,9 +1634,7 @@ namespace SyraRex.DesktopAgent
                 return;
             }
 
-            object? selected = CmbTaskFilter.SelectedItem;
-
-            if (selected is TimesheetTaskItem selectedTask)
+            if (CmbTaskFilter.SelectedItem is TimesheetTaskItem selectedTask)
             {
                 if (_tasks.Any(t => t.TaskId == selectedTask.TaskId && t.ProjectId == selectedTask.ProjectId && t.TaskTitle == selectedTask.TaskTitle))
                 {

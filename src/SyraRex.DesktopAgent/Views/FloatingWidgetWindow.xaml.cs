@@ -1009,8 +1009,7 @@ namespace SyraRex.DesktopAgent.Views
                 return;
             }
             
-            var selectedItem = CmbFloaterTask.SelectedItem;
-            if (selectedItem is TimesheetTaskItem selectedTask)
+            if (CmbFloaterTask.SelectedItem is TimesheetTaskItem selectedTask)
             {
                 var existing = _tasks.FirstOrDefault(t => t.TaskId == selectedTask.TaskId && t.ProjectId == selectedTask.ProjectId && t.TaskTitle == selectedTask.TaskTitle);
                 if (existing != null)
